@@ -1,0 +1,3 @@
+namespace BrataRa;
+
+public record PairRequest(string UserId, string AccessToken, string RefreshToken, int ExpiresIn, string Account, string SourceTimezone, Dictionary<string, decimal?> Fees, bool FlatConfirmed);

@@ -1,0 +1,3 @@
+namespace BrataRa;
+
+public record RemoveRequest(string UserId, string AccessToken, string Account);

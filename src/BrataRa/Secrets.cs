@@ -1,0 +1,9 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace BrataRa
+{
+}
