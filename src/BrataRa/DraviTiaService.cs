@@ -9,7 +9,7 @@ namespace BrataRa;
 public sealed class ReconnectRequiredException : Exception { public ReconnectRequiredException(string message) : base(message) { } }
 public sealed class SyncApi : ISyncApi, IDisposable
 {
-    private const string Api = "https://journal-backend.example";
+    private readonly string Api = Environment.GetEnvironmentVariable("LANDEDEX_API_URL") ?? "https://journal-backend.example";
     private const string Key = "YOUR_SUPABASE_PUBLISHABLE_KEY";
     private readonly HttpClient http;
     public SyncApi(HttpMessageHandler? handler = null)
@@ -47,7 +47,7 @@ public sealed class SyncApi : ISyncApi, IDisposable
     { var j = await Post("/auth/v1/token?grant_type=password", new { email, password }, null, ct, true); return Tokens(j, template); }
     public async Task<Profile> Refresh(Profile profile, CancellationToken ct)
     { var j = await Post("/auth/v1/token?grant_type=refresh_token", new { refresh_token = profile.RefreshToken }, null, ct, true); return Tokens(j, profile); }
-    public Task Import(Profile profile, Dictionary<string, object> trade, CancellationToken ct)
+    public Task Import(Profile profile, Dictionary<string, object?> trade, CancellationToken ct)
         => Post("/rest/v1/rpc/landedex_import_trade", new { p_trade = trade }, profile.AccessToken, ct);
     public async Task<string> VerifyUser(string token, string expectedId, CancellationToken ct)
     {
