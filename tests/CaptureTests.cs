@@ -41,6 +41,7 @@ public class CaptureTests
         var first = Chart();
         var second = new Capture();
         second.Initialize();
+        Assert.DoesNotContain("another ATAS window", second.ConnectionStatus);
         first.Dispose();
         Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Get, "/challenge").StatusCode);
         second.Dispose();
