@@ -11,6 +11,7 @@ namespace Landedex
     {
         /// <summary>The loopback port the website pairs through.</summary>
         public const int Port = 48620;
+        private const string NotConnected = "Not connected. Open your Landedex website and use Connect ATAS.";
         private static readonly TimeSpan Interval = TimeSpan.FromSeconds(3);
         private static readonly object Gate = new();
         /// <summary>Connect, disconnect and sync passes take turns, so each sees the others' profile.</summary>
@@ -48,7 +49,7 @@ namespace Landedex
                 api = new SyncApi();
                 sent = File.Exists(SentPath) ? JsonSerializer.Deserialize<HashSet<string>>(File.ReadAllBytes(SentPath))! : [];
                 session = null;
-                status = "Not connected. Open your Landedex website and use Connect ATAS.";
+                status = NotConnected;
                 if (File.Exists(LocalFiles.ProfilePath)) Use(Store.Load());
                 server = new LocalPairingServer(Port, Connect, State, Disconnect);
                 server.Start();
@@ -148,7 +149,7 @@ namespace Landedex
                     // The last account went: nothing is left to sync.
                     File.Delete(LocalFiles.ProfilePath);
                     session = null;
-                    status = "Not connected. Open your Landedex website and use Connect ATAS.";
+                    status = NotConnected;
                 }
             }
             finally { Work.Release(); }
