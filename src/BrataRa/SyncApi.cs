@@ -44,23 +44,23 @@ public sealed class SyncApi : ISyncApi, IDisposable
             ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(json["expires_in"]!.GetValue<int>()) };
     }
     public async Task<Profile> SignIn(string email, string password, Profile template, CancellationToken ct)
-    { var j = await Post("/auth/v1/token?grant_type=password", new { email, password }, null, ct, true); return Tokens(j, template); }
+        => Tokens(await Post("/auth/v1/token?grant_type=password", new { email, password }, null, ct, true), template);
     public async Task<Profile> Refresh(Profile profile, CancellationToken ct)
-    { var j = await Post("/auth/v1/token?grant_type=refresh_token", new { refresh_token = profile.RefreshToken }, null, ct, true); return Tokens(j, profile); }
+        => Tokens(await Post("/auth/v1/token?grant_type=refresh_token", new { refresh_token = profile.RefreshToken }, null, ct, true), profile);
     public Task Import(Profile profile, Dictionary<string, object?> trade, CancellationToken ct)
         => Post("/rest/v1/rpc/landedex_import_trade", new { p_trade = trade }, profile.AccessToken, ct);
     public async Task<string> VerifyUser(string token, string expectedId, CancellationToken ct)
     {
-        using HttpRequestMessage r = new(HttpMethod.Get, Api + "/auth/v1/user");
-        r.Headers.Add("apikey", Key);
-        r.Headers.Authorization = new("Bearer", token);
-        using HttpResponseMessage x = await http.SendAsync(r, ct);
+        using HttpRequestMessage req = new(HttpMethod.Get, Api + "/auth/v1/user");
+        req.Headers.Add("apikey", Key);
+        req.Headers.Authorization = new("Bearer", token);
+        using HttpResponseMessage res = await http.SendAsync(req, ct);
         // Any failed status here requires signing in again, and so does an ID mismatch. The email
         // comes back empty when it is absent.
-        if (!x.IsSuccessStatusCode) throw new ReconnectRequiredException("Sign in again before connecting ATAS.");
-        JsonNode? n = JsonNode.Parse(await x.Content.ReadAsStringAsync(ct));
-        if (n?["id"]?.GetValue<string>() != expectedId) throw new ReconnectRequiredException("Landedex account verification failed.");
-        return n?["email"]?.GetValue<string>() ?? "";
+        if (!res.IsSuccessStatusCode) throw new ReconnectRequiredException("Sign in again before connecting ATAS.");
+        JsonNode? json = JsonNode.Parse(await res.Content.ReadAsStringAsync(ct));
+        if (json?["id"]?.GetValue<string>() != expectedId) throw new ReconnectRequiredException("Landedex account verification failed.");
+        return json?["email"]?.GetValue<string>() ?? "";
     }
     public void Dispose() => http.Dispose();
 }
