@@ -23,7 +23,7 @@ public static class Engine
     /// </summary>
     public static List<Dictionary<string, object>> Build(IEnumerable<Fill> input, string account, DateTimeOffset start, TimeZoneInfo sourceZone, decimal? feePerSide)
     {
-        List<Dictionary<string, object>> imported = [];
+        List<Dictionary<string, object>> trades = [];
         HashSet<string> seen = [];
         Dictionary<string, Round> rounds = [];
         foreach (Fill fill in input.Where(f => f.account == account).OrderBy(f => Time(f, sourceZone)))
@@ -71,18 +71,16 @@ public static class Engine
                 // The ID comes from account, security, first and closing fill IDs and direction,
                 // so rebuilding from the same fills yields the same trade ID.
                 string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes($"{fill.account}|{fill.security}|{current.FirstId}|{fill.id}|{current.Direction}"))).ToLowerInvariant();
-                DateTimeOffset open = current.Opened;
-                DateTimeOffset close = timestamp;
                 TimeZoneInfo local = TimeZoneInfo.FindSystemTimeZoneById("America/Toronto");
-                DateTimeOffset localOpen = TimeZoneInfo.ConvertTime(open, local);
-                DateTimeOffset localClose = TimeZoneInfo.ConvertTime(close, local);
+                DateTimeOffset localOpen = TimeZoneInfo.ConvertTime(current.Opened, local);
+                DateTimeOffset localClose = TimeZoneInfo.ConvertTime(timestamp, local);
                 // Net pnl subtracts fees only when every fill had one. Otherwise it is the rounded
                 // gross.
-                imported.Add(new() {
+                trades.Add(new() {
                     ["id"] = $"atas-{hash}", ["externalId"] = $"atas-{hash}", ["source"] = "ATAS", ["account"] = fill.account, ["contract"] = fill.symbol,
                     ["symbol"] = fill.symbol.StartsWith("MNQ", StringComparison.OrdinalIgnoreCase) ? "MNQ" : fill.symbol.StartsWith("MGC", StringComparison.OrdinalIgnoreCase) ? "MGC" : fill.symbol,
                     ["direction"] = current.Direction, ["qty"] = current.EntryQuantity.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    ["date"] = localClose.ToString("yyyy-MM-dd"), ["time"] = localOpen.ToString("HH:mm"), ["closedUtc"] = close.ToString("O"), ["openedUtc"] = open.ToString("O"),
+                    ["date"] = localClose.ToString("yyyy-MM-dd"), ["time"] = localOpen.ToString("HH:mm"), ["closedUtc"] = timestamp.ToString("O"), ["openedUtc"] = current.Opened.ToString("O"),
                     ["pnl"] = Math.Round(current.Gross - (current.FeesKnown ? current.Fees : 0), 2), ["grossPnl"] = current.Gross,
                     ["commission"] = current.FeesKnown ? current.Fees : null, ["commissionKnown"] = current.FeesKnown,
                     ["notes"] = current.FeesKnown ? "ATAS automatic sync · Commission included." : "ATAS automatic sync · GROSS P&L: commission unavailable. Add fees before treating this as net P&L.",
@@ -91,7 +89,7 @@ public static class Engine
                 rounds[fill.security] = current = new Round();
             }
         }
-        return imported;
+        return trades;
     }
     /// <summary>
     /// UTC-marked times are parsed with their own offset. Other times are read as wall-clock time
