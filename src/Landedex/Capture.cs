@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using ATAS.DataFeedsCore;
+using BrataRa;
 
 namespace Landedex
 {
@@ -69,7 +70,7 @@ namespace Landedex
                     tickCost = trade.Security?.TickCost,
                     receivedUtc = DateTime.UtcNow.ToString("O")
                 };
-                var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DraviTia");
+                var folder = LocalFiles.Folder;
                 lock (Gate)
                 {
                     Directory.CreateDirectory(folder);
