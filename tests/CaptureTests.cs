@@ -7,8 +7,6 @@ namespace Landedex.Tests;
 
 public class CaptureTests
 {
-    private static string FillsPath => Path.Combine(LocalFiles.Folder, "fills.jsonl");
-
     [Fact]
     public void Execution_is_recorded_with_the_portfolio_and_security_ids()
     {
@@ -16,7 +14,7 @@ public class CaptureTests
         try
         {
             capture.NewMyTrade(Trade("e1", OrderDirections.Sell, 101.25m));
-            var fill = Assert.Single(SyncSession.ReadFills(FillsPath));
+            var fill = Assert.Single(SyncSession.ReadFills(LocalFiles.FillsPath));
             Assert.Equal(("e1", "Sim1", "MNQZ6@CME", "MNQZ6", "Sell", 101.25m, "Utc"), (fill.id, fill.account, fill.security, fill.symbol, fill.side, fill.price, fill.timeKind));
         }
         finally { capture.Dispose(); }
@@ -28,11 +26,11 @@ public class CaptureTests
         var capture = Chart();
         try
         {
-            Directory.CreateDirectory(FillsPath);
+            Directory.CreateDirectory(LocalFiles.FillsPath);
             capture.NewMyTrade(Trade("e1", OrderDirections.Buy, 100));
             Assert.Contains("could not be recorded", capture.ConnectionStatus);
         }
-        finally { capture.Dispose(); Directory.Delete(FillsPath); }
+        finally { capture.Dispose(); Directory.Delete(LocalFiles.FillsPath); }
     }
 
     [Fact]

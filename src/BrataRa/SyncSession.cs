@@ -15,6 +15,7 @@ public static class LocalFiles
 {
   public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DraviTia");
   public static string ProfilePath => Path.Combine(Folder, "atas-autosync.profile");
+  public static string FillsPath => Path.Combine(Folder, "fills.jsonl");
   /// <summary>
   /// FileShare.None makes a second instance fail here while this stream stays open.
   /// </summary>

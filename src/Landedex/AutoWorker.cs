@@ -95,10 +95,9 @@ namespace Landedex
         private static async Task Pass(CancellationToken ct)
         {
             if (session is null || reconnectRequired) return;
-            var path = Path.Combine(LocalFiles.Folder, "fills.jsonl");
             try
             {
-                await session.Pass(File.Exists(path) ? SyncSession.ReadFills(path) : [], ct);
+                await session.Pass(File.Exists(LocalFiles.FillsPath) ? SyncSession.ReadFills(LocalFiles.FillsPath) : [], ct);
                 status = string.Join("\n", session.AccountStatuses.Select(x => $"{x.Key}: {x.Value}"));
             }
             catch (ReconnectRequiredException e)

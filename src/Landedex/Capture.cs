@@ -70,12 +70,11 @@ namespace Landedex
                     tickCost = trade.Security?.TickCost,
                     receivedUtc = DateTime.UtcNow.ToString("O")
                 };
-                var folder = LocalFiles.Folder;
                 lock (Gate)
                 {
-                    Directory.CreateDirectory(folder);
+                    Directory.CreateDirectory(LocalFiles.Folder);
                     // One JSON object per line, appended, so earlier rows are never rewritten.
-                    File.AppendAllText(Path.Combine(folder, "fills.jsonl"), JsonSerializer.Serialize(row) + "\n");
+                    File.AppendAllText(LocalFiles.FillsPath, JsonSerializer.Serialize(row) + "\n");
                 }
             }
             catch (Exception ex)
